@@ -120,7 +120,9 @@ class MainForm : Form
         // Starting the pill at the loaded station keeps it from sliding over from station 0 on
         // launch.
         pillPos = Array.IndexOf(Theme.Stations, cur);
-        try { wmp = Activator.CreateInstance(Type.GetTypeFromProgID("WMPlayer.OCX.7")); }
+        // PLAYMUSIC_PLAYER names a player type to create instead of the COM object.
+        var player = Environment.GetEnvironmentVariable("PLAYMUSIC_PLAYER");
+        try { wmp = Activator.CreateInstance(string.IsNullOrEmpty(player) ? Type.GetTypeFromProgID("WMPlayer.OCX.7") : Type.GetType(player, true)); }
         catch { Log("Windows Media Player introuvable"); }
 
         tick.Interval = 1000;
