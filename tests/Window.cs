@@ -47,6 +47,8 @@ sealed class Window : IDisposable
         if (lang != null) File.WriteAllText(Path.Combine(Dir, "lang.txt"), lang);
         Environment.SetEnvironmentVariable("PLAYMUSIC_DIR", Dir);
         Form = Do(() => { var f = new MainForm(); f.Show(); return f; });
+        // As a user would, waits for the window to be up and playing.
+        Until(() => File.Exists(Path.Combine(Dir, "log.txt")) && Log.Contains("lecture "));
     }
 
     public static T Do<T>(Func<T> f) { return (T)ui.Invoke(f); }
