@@ -14,7 +14,6 @@ using Xunit;
 sealed class Window : IDisposable
 {
     public static readonly string Stubs = Path.Combine(FindRoot(AppDomain.CurrentDomain.BaseDirectory), "stubs");
-    public static readonly string Titles = Path.GetTempFileName();
     public static readonly RadioServer Server;
     static Control ui;
 
@@ -22,8 +21,7 @@ sealed class Window : IDisposable
     {
         Environment.SetEnvironmentVariable("PLAYMUSIC_STATIONS", Path.Combine(Stubs, "stations.txt"));
         Environment.SetEnvironmentVariable("PLAYMUSIC_PLAYER", "StubPlayer, Stubs");
-        File.Copy(Path.Combine(Stubs, "titles.txt"), Titles, true);
-        Server = new RadioServer(Path.Combine(Stubs, "stations.txt"), Titles);
+        Server = new RadioServer(Path.Combine(Stubs, "stations.txt"), Path.Combine(Stubs, "titles.txt"));
         Server.Start();
         // The UI thread must not touch this class's statics while this constructor waits for it.
         Control c = null;
