@@ -76,8 +76,8 @@ sealed class Window : IDisposable
     {
         var scale = (float)this["scale"];
         var e = new MouseEventArgs(MouseButtons.Left, 1, (int)(x * scale), (int)(y * scale), 0);
-        Call(Form, "OnMouseDown", e);
-        Call(Form, "OnMouseUp", e);
+        // Both in one turn of the UI thread, so no mouse move from the display falls between them.
+        Do(() => { Call(Form, "OnMouseDown", e); Call(Form, "OnMouseUp", e); });
     }
 
     public static bool Until(Func<bool> cond, int seconds = 15)
