@@ -801,15 +801,14 @@ class MainForm : Form
 
         // volume row
         DrawSpeaker(g, 21, TrackY, vol == 0 ? dim2 : dim);
-        float track0 = TrackX0, track1 = TrackX1;
         // vol 0..100 maps linearly onto the 46..264 track; 50 puts the knob at 155.
-        float kx = track0 + (track1 - track0) * vol / 100f;
-        using (var track = Theme.Round(new RectangleF(track0, TrackY - 2, track1 - track0, 4), 2))
+        float kx = TrackX0 + (TrackX1 - TrackX0) * vol / 100f;
+        using (var track = Theme.Round(new RectangleF(TrackX0, TrackY - 2, TrackX1 - TrackX0, 4), 2))
         using (var b = new SolidBrush(Color.FromArgb(34, 255, 255, 255))) g.FillPath(b, track);
-        if (kx - track0 > 1)
+        if (kx - TrackX0 > 1)
         {
-            using (var fill = Theme.Round(new RectangleF(track0, TrackY - 2, kx - track0, 4), 2))
-            using (var b = new LinearGradientBrush(new RectangleF(track0 - 1, 0, kx - track0 + 2, 1), c1, hi2, 0f))
+            using (var fill = Theme.Round(new RectangleF(TrackX0, TrackY - 2, kx - TrackX0, 4), 2))
+            using (var b = new LinearGradientBrush(new RectangleF(TrackX0 - 1, 0, kx - TrackX0 + 2, 1), c1, hi2, 0f))
                 g.FillPath(b, fill);
         }
         float kr = dragging ? 8 : hover == "slider" ? 7.5f : 6.5f;
@@ -902,8 +901,7 @@ class MainForm : Form
 
     int VolumeAt(float x)
     {
-        float track0 = TrackX0, track1 = TrackX1;
-        return (int)Math.Round(100 * (x - track0) / (track1 - track0));
+        return (int)Math.Round(100 * (x - TrackX0) / (TrackX1 - TrackX0));
     }
 
     protected override void OnMouseMove(MouseEventArgs e)
