@@ -151,10 +151,10 @@ class MainForm : Form
     {
         base.OnHandleCreated(e);
         // DWMWA_WINDOW_CORNER_PREFERENCE = round (Windows 11)
-        int on = 2;
+        int corner = 2;
         // Attribute 33 with value 2 requests rounded corners and 34 sets the border colour; older
         // Windows rejects these, which is ignored.
-        try { Native.DwmSetWindowAttribute(Handle, 33, ref on, 4); } catch { }
+        try { Native.DwmSetWindowAttribute(Handle, 33, ref corner, 4); } catch { }
         // DWMWA_BORDER_COLOR (COLORREF)
         int fill = 0x302A26;
         try { Native.DwmSetWindowAttribute(Handle, 34, ref fill, 4); } catch { }
