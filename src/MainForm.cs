@@ -674,8 +674,8 @@ class MainForm : Form
         Orb(g, 260 + 18 * (float)Math.Sin(t * 0.5), 40, 120, hi2, playing ? 46 : 14);
         g.ResetClip();
 
-        var txt = Color.FromArgb(244, 245, 248);
-        var dim = Color.FromArgb(150, 156, 170);
+        var txt = Theme.Text;
+        var dim = Theme.Dim;
         var dim2 = Color.FromArgb(92, 98, 112);
 
         // header
